@@ -63,8 +63,9 @@ namespace Tests
                     Assert.NotNull(line);
                     Directory.CreateDirectory(Path.GetDirectoryName(config));
 
-                    Assert.True(Run.WaitFor(() => File.Exists(config) && File.ReadAllText(config).EndsWith("\n"), 15000));
-                    Assert.Equal("3000\nNEW'2\n..\\.PEFZ\\Q.exe\n..\\.license\\thumbcurity.xml\nTarget the Question\n", File.ReadAllText(config));
+                    string text = "";
+                    Assert.True(Run.WaitFor(() => File.Exists(config) && (text = File.ReadAllText(config)).EndsWith("\n"), 15000));
+                    Assert.Equal("3000\nNEW'2\n..\\.PEFZ\\Q.exe\n..\\.license\\thumbcurity.xml\nTarget the Question\n", text);
                     Assert.False(File.Exists(Path.Combine(old, ".license", "Windows", "config.dingo")));
                 }
                 finally

@@ -27,26 +27,26 @@ namespace System.Management
             Match query = wql.Match(queryString);
             if (!query.Success)
                 throw new NotSupportedException("Query not supported by the WMI stand-in: " + queryString);
-            string props = query.Groups["props"].Value;
+            // Null for "*"; the regex leaves no white space around the list.
+            HashSet<string> selected = query.Groups["props"].Value == "*" ? null
+                : new HashSet<string>(Regex.Split(query.Groups["props"].Value, @"\s*,\s*"), StringComparer.OrdinalIgnoreCase);
+            bool filtered = query.Groups["serial"].Success;
             string serial = Regex.Replace(query.Groups["serial"].Value, @"\\(.)", "$1");
 
             List<ManagementObject> disks = new List<ManagementObject>();
             foreach (string path in Directory.GetDirectories(Environment.GetEnvironmentVariable("WMI_DRIVES")))
             {
                 string name = Path.GetFileName(path);
-                if (query.Groups["serial"].Success && !string.Equals(name, serial, StringComparison.OrdinalIgnoreCase))
+                if (filtered && !string.Equals(name, serial, StringComparison.OrdinalIgnoreCase))
                     continue;
                 Dictionary<string, object> disk = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 disk["DeviceID"] = path;
                 disk["VolumeSerialNumber"] = name;
-                if (props.Trim() != "*")
-                {
-                    // Only the selected properties are kept, as WMI returns them.
-                    List<string> selected = new List<string>(Regex.Split(props.Trim(), @"\s*,\s*"));
+                // Only the selected properties are kept, as WMI returns them.
+                if (selected != null)
                     foreach (string key in new List<string>(disk.Keys))
-                        if (!selected.Exists(p => string.Equals(p, key, StringComparison.OrdinalIgnoreCase)))
+                        if (!selected.Contains(key))
                             disk.Remove(key);
-                }
                 disks.Add(new ManagementObject(disk));
             }
             return disks;
