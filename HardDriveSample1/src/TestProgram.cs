@@ -13,13 +13,13 @@ namespace HardDriveSample1
         /// Set to 1 while the launched program runs; VerifyDrive keeps looping until ExecuteProgram
         /// sets it to 0.
         /// </summary>
-        private static int mut = 0;
+        private static int running = 0;
         private static Boolean inserted = false; private static string ProgStart = ""; private static int sleepTime = 2000; private static string SID = ""; private static string signature ="";  private static string XMLfile = ""; private static string ProgName = "";
 
 		[STAThread]
 		static void Main(string[] args)
 		{
-            mut = 1;
+            running = 1;
             try
             {
                 // Config lines are read in a fixed order: poll interval in ms, expected volume
@@ -67,7 +67,7 @@ namespace HardDriveSample1
             string status = "INVALID";
             DateTime t;
             TextWriter tw = null;
-			while (mut == 1)
+			while (running == 1)
 			{
                 Boolean goodio = true;
                 try
@@ -137,9 +137,9 @@ namespace HardDriveSample1
             proc.WaitForExit();
             proc.Close();
             // Deletes the status file once the program exits; the loop then stops at its next
-            // check of mut.
+            // check of running.
             File.Delete(XMLfile);
-            mut = 0;
+            running = 0;
         }
     }
 }
