@@ -61,11 +61,11 @@ namespace Locker
                     
             // Only disks that report a VolumeSerialNumber are recorded, so disks with no serial
             // are never treated as new later.
-            foreach (ManagementObject share in searcher.Get())
+            foreach (ManagementObject disk in searcher.Get())
             {
-                if (share["VolumeSerialNumber"] != null)
+                if (disk["VolumeSerialNumber"] != null)
                 {
-                    originalScan.Add(share["VolumeSerialNumber"].ToString());
+                    originalScan.Add(disk["VolumeSerialNumber"].ToString());
                 }
             }
 
@@ -115,11 +115,11 @@ namespace Locker
                     // Backslashes and single quotes are escaped so the serial stays inside the
                     // quoted WQL literal.
                     string escapedSerial = newDevice.Replace("\\", "\\\\").Replace("'", "\\'");
-                    ManagementObjectSearcher ds2 = new ManagementObjectSearcher("select DeviceID from win32_logicaldisk WHERE VolumeSerialNumber='" + escapedSerial + "'");
+                    ManagementObjectSearcher driveSearcher = new ManagementObjectSearcher("select DeviceID from win32_logicaldisk WHERE VolumeSerialNumber='" + escapedSerial + "'");
 
                     // If more than one volume reports this serial, each one gets its own config
                     // file.
-                    foreach (ManagementObject dev in ds2.Get())
+                    foreach (ManagementObject dev in driveSearcher.Get())
                     {
                         //ID will be 'D:' 'C:' etc...
 
